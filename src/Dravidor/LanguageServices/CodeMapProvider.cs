@@ -352,7 +352,7 @@ namespace Dravidor.LanguageServices
 						return;
 					}
 					
-					new Thread(() =>
+					new System.Threading.Thread(() =>
 					{
 						try
 						{

@@ -12,10 +12,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using EnvDTE;
-using Task = Microsoft.VisualStudio.Shell.Task;
+using Task = Microsoft.VisualStudio.Shell.TaskListItem;
 using TextSpan = Microsoft.VisualStudio.TextManager.Interop.TextSpan;
-using VSVersionAdapter;
-using VSVersionAdapter.WpfGui;
 using Microsoft.VisualStudio.Text.Editor;
 using DravidorVsWpfGUI;
 using System.Windows.Controls;
@@ -310,6 +308,17 @@ namespace Dravidor.LanguageServices
 			if (src == null)
 				return null;
 			return new ScannerImpl(buffer, _InnerService.GetTokenizer(), src.Backend);
+		}
+
+		/// <summary>
+		/// Takes the site's services that the class keeps; the factory calls it once SetSite has run.
+		/// </summary>
+		internal void PerformPostSetSiteInitialization()
+		{
+			_RunningDocumentTable = GetService(typeof(SVsRunningDocumentTable)) as IVsRunningDocumentTable;
+			_FileSaveMonitor = new FileSaveMonitor(this);
+			_Shell = GetService(typeof(SVsUIShell)) as IVsUIShell;
+			ErrorProvider = new ErrorProviderImpl(this);
 		}
 
 		public override void Dispose()

@@ -5,7 +5,7 @@ using System.Text;
 using System.Windows.Controls;
 using System.Security.Permissions;
 using PFUtils = Microsoft.VisualStudio.Package.FilePathUtilities;
-using WrapperConverters = VSVersionAdapter.WrapperConverters;
+using WrapperConverters = Dravidor.LanguageServices.WrapperConverters;
 using Dravidor.LanguageServices.Interfaces;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio;

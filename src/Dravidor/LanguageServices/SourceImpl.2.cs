@@ -5,9 +5,8 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Dravidor.LanguageServices.Interfaces;
-using DravidorWpfGUI;
 using System.Windows.Forms;
-using SvcShell = Microsoft.VisualStudio.Shell.SVsShell;
+using SvcShell = Microsoft.VisualStudio.Shell.Interop.SVsShell;
 using Microsoft.VisualStudio;
 
 namespace Dravidor.LanguageServices

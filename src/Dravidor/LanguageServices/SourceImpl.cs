@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using Dravidor.LanguageServices.Interfaces;
-using Dravidor.LanguageServices.Interfaces.ParseResult;
+using static Dravidor.LanguageServices.Interfaces.ParseResult;
 
 namespace Dravidor.LanguageServices
 {
@@ -745,7 +745,7 @@ namespace Dravidor.LanguageServices
                             iType = (int)HIDDEN_REGION_TYPE.hrtCollapsible,
                             pszBanner = region.Banner,
                             tsHiddenText = WrapperConverters.Convert(region.Span),
-                            dwClient = Source.HiddenRegionCookie
+                            dwClient = (IntPtr)Source.HiddenRegionCookie
                         });
                     }
                 }

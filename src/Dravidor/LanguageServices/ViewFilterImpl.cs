@@ -1,4 +1,5 @@
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
@@ -109,7 +110,7 @@ namespace Dravidor.LanguageServices
             {
                 if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
                 {
-                    char ch = Variant.ToVariant(pvaIn).ToChar();
+                    char ch = (char)(ushort)Marshal.GetObjectForNativeVariant(pvaIn);
                     if (backend != null)
                         backend.OnCharacterTyping(TextView, ch, _Source, ref handled);
 
@@ -138,24 +139,24 @@ namespace Dravidor.LanguageServices
             if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113)
             {
                 if (backend != null && backend.IsHookedCommandEnabled(HookedVSCommand.InvokeHelp, TextView, _Source))
-                    return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                    return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
             }
             if (guidCmdGroup == VSConstants.VSStd2K)
             {
                 if(nCmdId == (uint)VSConstants.VSStd2KCmdID.FORMATDOCUMENT && backend != null)
                 {
                     if (backend.IsHookedCommandEnabled(HookedVSCommand.Reformat, TextView, _Source))
-                        return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                        return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
                 }
 
                 // This id is reported as enabled whether or not a backend exists.
                 if(nCmdId == 150)
                 {
-                    return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                    return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
                 }
 
                 if((nCmdId == (uint)VSConstants.VSStd2KCmdID.INSERTSNIPPET || nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH) && backend != null && backend.LanguageServiceForCodeSnippets != Guid.Empty)
-                    return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                    return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
             }
             else if (guidCmdGroup == _ExtensionCommandGuid)
             {
@@ -169,7 +170,7 @@ namespace Dravidor.LanguageServices
                     if (_NormalCodeMapCommandQueried && !langService._AlwaysShowCodeMapCommand)
                         return 0;
                     if (backend != null && backend.IsHookedCommandEnabled(HookedVSCommand.DisplayCodeMap, TextView, _Source))
-                        return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                        return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
                     else
                         return 0;
                 }
@@ -182,13 +183,13 @@ namespace Dravidor.LanguageServices
                 // Recorded so that the extension group's copy of this command can be hidden.
                 _NormalCodeMapCommandQueried = true;
                 if (backend != null && backend.IsHookedCommandEnabled(HookedVSCommand.DisplayCodeMap, TextView, _Source))
-                    return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                    return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
             }
             else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
             {
                 if(nCmdId == (uint)VSConstants.VSStd97CmdID.FindReferences)
                 {
-                    return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                    return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
                 }
                 else if(nCmdId == (uint)VSConstants.VSStd97CmdID.GotoRef)
                 {
@@ -200,7 +201,7 @@ namespace Dravidor.LanguageServices
             // base handling if the backend declines to cycle.
             if(guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == (uint)VSConstants.VSStd97CmdID.PasteNextTBXCBItem && backend != null)
             {
-                return VSConstants.MSOCMDF_ENABLED | VSConstants.MSOCMDF_SUPPORTED;
+                return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
             }
             return base.QueryCommandStatus(ref guidCmdGroup, nCmdId);
         }

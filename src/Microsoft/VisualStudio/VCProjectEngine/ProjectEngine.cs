@@ -213,5 +213,147 @@ namespace Microsoft.VisualStudio.VCProjectEngine
         string WorkingDirectory { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2321)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2321)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
     }
 
+    [ComImport]
+    [Guid("DBF177F2-06DB-4A47-8AAD-C8E12BFD6C86")]
+    [TypeIdentifier]
+    public interface VCProject : VCProjectItem
+    {
+        [DispId(829)]
+        string Name { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(829)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(829)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+
+        [DispId(816)]
+        string ProjectFile { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(816)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+        [DispId(808)]
+        object Configurations { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(808)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [DispId(805)]
+        void AddConfiguration([In] [MarshalAs(UnmanagedType.BStr)] string ConfigurationName);
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [DispId(823)]
+        void RemoveConfiguration([In] [MarshalAs(UnmanagedType.IDispatch)] object Config);
+
+        [DispId(807)]
+        object Files { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(807)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        [DispId(803)]
+        object AddFile([MarshalAs(UnmanagedType.BStr)] string bstrPath);
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [DispId(806)]
+        void RemoveFile([In] [MarshalAs(UnmanagedType.IDispatch)] object File);
+
+        [DispId(818)]
+        object Filters { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(818)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        [DispId(814)]
+        object AddFilter([MarshalAs(UnmanagedType.BStr)] string bstrFilterName);
+
+        [DispId(825)]
+        object Items { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(825)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+
+        [DispId(835)]
+        object VCReferences { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(835)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+
+        [DispId(837)]
+        object Object { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(837)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+    }
+
+    [Guid("023DE234-7E71-4FD3-9D29-F82EDFDCE51D")]
+    [TypeIdentifier]
+    [DefaultMember("toolName")]
+    [ComImport]
+    public interface VCNMakeTool
+    {
+        [DispId(1)]
+        string BuildCommandLine { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(1)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(1)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(2)]
+        string ReBuildCommandLine { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(3)]
+        string CleanCommandLine { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(3)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(3)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(4)]
+        string Output { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(4)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(4)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(10)]
+        string PreprocessorDefinitions { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(10)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(10)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(11)]
+        string IncludeSearchPath { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(11)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(11)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(12)]
+        string ForcedIncludes { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(12)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(12)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+    }
+
+    [Guid("6590D9E4-516E-447E-A9D9-A32C15BC562B")]
+    [TypeIdentifier]
+    [DefaultMember("toolName")]
+    [ComImport]
+    public interface VCLinkerTool
+    {
+        [DispId(9)]
+        string AdditionalLibraryDirectories { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(9)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(9)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(20)]
+        string AdditionalDependencies { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(20)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(20)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(50)]
+        bool GenerateDebugInformation { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(50)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(50)] [param: In] set; }
+    }
+
+    [ComImport]
+    [Guid("E2A1C8FF-6174-49FA-9476-DC188BD947B5")]
+    [TypeIdentifier]
+    public interface VCPlatform
+    {
+        [DispId(2501)]
+        string IncludeDirectories { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2501)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2501)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(2502)]
+        string ReferenceDirectories { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2502)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2502)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+        [DispId(2503)]
+        string LibraryDirectories { [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2503)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall)] [DispId(2503)] [param: In] [param: MarshalAs(UnmanagedType.BStr)] set; }
+    }
+
+    [ComImport]
+    [Guid("692EF4E6-8596-4920-9558-66E69B9590DC")]
+    [TypeIdentifier]
+    [DefaultMember("Item")]
+    public interface VCReferences : VCProjectItem, IEnumerable
+    {
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        [DispId(902)]
+        object AddProjectReference([In] [MarshalAs(UnmanagedType.IDispatch)] object proj);
+    }
+
+    /// <summary>
+    /// Declared without members; it serves only as the type of a reference that AddProjectReference makes.
+    /// </summary>
+    [ComImport]
+    [Guid("5F6F17FB-DBB8-4456-A153-48E862723A68")]
+    [TypeIdentifier]
+    public interface VCProjectReference : VCProjectItem
+    {
+    }
+
+    [TypeIdentifier("2FA4AAA3-0285-495E-AC12-8239B65791EA", "Microsoft.VisualStudio.VCProjectEngine.debugOption")]
+    public enum debugOption
+    {
+        debugDisabled = 0,
+        debugOldStyleInfo = 1,
+        debugEnabled = 3,
+        debugEditAndContinue = 4
+    }
+
+    [TypeIdentifier("2FA4AAA3-0285-495E-AC12-8239B65791EA", "Microsoft.VisualStudio.VCProjectEngine.optimizeOption")]
+    public enum optimizeOption
+    {
+        optimizeDisabled = 0,
+        optimizeMinSpace = 1,
+        optimizeMaxSpeed = 2,
+        optimizeFull = 3,
+        optimizeCustom = 4
+    }
+
 #pragma warning restore
 }
