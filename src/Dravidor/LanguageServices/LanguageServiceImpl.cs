@@ -1388,6 +1388,17 @@ namespace Dravidor.LanguageServices
 
 		public ICodeMapProvider CodeMapProvider => _CodeMapProvider;
 
+		/// <summary>
+		/// Turns the code map on: its provider lives on this service's site and tags the nodes it
+		/// makes with the engine's language id.
+		/// </summary>
+		public void EnableCodeMap(Guid menuGroupId, int firstCommandId, CodeMapGoToHandler goToHandler, ICodeMapCommand[] commands, BasicExceptionHandler exceptionHandler, int showCodeMapCommandId, bool alwaysShowCodeMapCommand)
+		{
+			_CodeMapProvider = new CodeMapProvider(Site, _InnerService.GetType().GUID, menuGroupId, firstCommandId, goToHandler, commands, exceptionHandler);
+			_ShowCodeMapCommandId = showCodeMapCommandId;
+			_AlwaysShowCodeMapCommand = alwaysShowCodeMapCommand;
+		}
+
 		public Color GetThemedColor(Guid guid, string name, bool background)
 		{
 			return GetThemeColor((IVsUIShell5)_Shell, guid, name, background);

@@ -29,6 +29,11 @@ namespace Dravidor.LanguageServices.Interfaces
 		bool IsDebugging { get; }
 		bool UndoInProgress { get; }
 		ICodeMapProvider CodeMapProvider { get; }
+		/// <summary>
+		/// Creates the code map's provider with the engine's menu commands and handlers;
+		/// showCodeMapCommandId is the engine's own "show code map" command (0 for none).
+		/// </summary>
+		void EnableCodeMap(Guid menuGroupId, int firstCommandId, CodeMapGoToHandler goToHandler, ICodeMapCommand[] commands, BasicExceptionHandler exceptionHandler, int showCodeMapCommandId, bool alwaysShowCodeMapCommand);
 		object GetService(Type type);
 		bool ThemeWindow(IntPtr hwnd);
 		CodeCompletionVisualSettings GetCompletionVisualSettings();
