@@ -12,22 +12,25 @@ namespace VisualStudioStandIn
 {
 	public class ComProxy : RealProxy, IRemotingTypeInfo
 	{
-		readonly Type _Interface;
+		readonly Type[] _Interfaces;
 		public readonly object Target;
 
-		ComProxy(object target, Type iface) : base(typeof(MarshalByRefObject))
+		ComProxy(object target, Type[] interfaces) : base(typeof(MarshalByRefObject))
 		{
 			Target = target;
-			_Interface = iface;
+			_Interfaces = interfaces;
 		}
 
-		public static T Wrap<T>(object target) => (T)Wrap(target, typeof(T));
+		public static T Wrap<T>(object target, params Type[] more) => (T)Wrap(target, new[] { typeof(T) }.Concat(more).ToArray());
 
-		public static object Wrap(object target, Type iface)
+		/// <summary>
+		/// The target as the first interface, castable to all of them.
+		/// </summary>
+		public static object Wrap(object target, params Type[] interfaces)
 		{
-			if (target == null || iface.IsInstanceOfType(target))
+			if (target == null || interfaces[0].IsInstanceOfType(target))
 				return target;
-			return new ComProxy(target, iface).GetTransparentProxy();
+			return new ComProxy(target, interfaces).GetTransparentProxy();
 		}
 
 		/// <summary>
@@ -35,9 +38,9 @@ namespace VisualStudioStandIn
 		/// </summary>
 		public static object Unwrap(object obj) => RemotingServices.IsTransparentProxy(obj) && RemotingServices.GetRealProxy(obj) is ComProxy p ? p.Target : obj;
 
-		public string TypeName { get => _Interface.FullName; set { } }
+		public string TypeName { get => _Interfaces[0].FullName; set { } }
 
-		public bool CanCastTo(Type fromType, object o) => fromType.IsAssignableFrom(_Interface) || fromType.IsInstanceOfType(Target);
+		public bool CanCastTo(Type fromType, object o) => _Interfaces.Any(fromType.IsAssignableFrom) || fromType.IsInstanceOfType(Target);
 
 		public override IMessage Invoke(IMessage msg)
 		{
@@ -48,15 +51,15 @@ namespace VisualStudioStandIn
 			try
 			{
 				object result;
-				if (name.StartsWith("get_") && args.Length == 0)
-					result = Target.GetType().GetProperty(name.Substring(4)) is PropertyInfo p ? p.GetValue(Target) : Call(name, args);
+				if (name.StartsWith("get_") && args.Length == 0 && Target.GetType().GetProperty(name.Substring(4)) is PropertyInfo p)
+					result = p.GetValue(Target);
 				else
 					result = Call(name, args);
 				if (method.ReturnType.IsInterface)
 					result = Wrap(result, method.ReturnType);
 				else if (method.ReturnType.IsEnum)
 					result = Enum.ToObject(method.ReturnType, result);
-				return new ReturnMessage(method.ReturnType == typeof(void) ? null : result, null, 0, call.LogicalCallContext, call);
+				return new ReturnMessage(method.ReturnType == typeof(void) ? null : result, args, args.Length, call.LogicalCallContext, call);
 			}
 			catch (TargetInvocationException ex)
 			{
@@ -68,13 +71,20 @@ namespace VisualStudioStandIn
 			}
 		}
 
+		/// <summary>
+		/// Calls the target's method of that name and parameter count; ref and out values are
+		/// written back into args.
+		/// </summary>
 		object Call(string name, object[] args)
 		{
 			var m = Target.GetType().GetMethods().FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
 			if (m == null)
 				throw new NotImplementedException(Target.GetType().Name + " has no " + name);
-			var types = m.GetParameters().Select(x => x.ParameterType).ToArray();
-			return m.Invoke(Target, args.Select((a, i) => a is Enum ? Convert.ChangeType(a, types[i]) : a).ToArray());
+			var types = m.GetParameters().Select(x => x.ParameterType.IsByRef ? x.ParameterType.GetElementType() : x.ParameterType).ToArray();
+			for (int i = 0; i < args.Length; i++)
+				if (args[i] is Enum && !types[i].IsEnum)
+					args[i] = Convert.ChangeType(args[i], types[i]);
+			return m.Invoke(Target, args);
 		}
 	}
 }
