@@ -50,11 +50,7 @@ namespace VisualStudioStandIn
 			var name = method.Name;
 			try
 			{
-				object result;
-				if (name.StartsWith("get_") && args.Length == 0 && Target.GetType().GetProperty(name.Substring(4)) is PropertyInfo p)
-					result = p.GetValue(Target);
-				else
-					result = Call(name, args);
+				var result = Call(name, args);
 				if (method.ReturnType.IsInterface)
 					result = Wrap(result, method.ReturnType);
 				else if (method.ReturnType.IsEnum)

@@ -115,7 +115,7 @@ namespace VisualStudioStandIn
 
 		internal IEnumerable<VCFileStandIn> AllFiles(IEnumerable<object> items) => items.SelectMany(i => i is VCFilterStandIn f ? AllFiles(f.ItemList) : new[] { (VCFileStandIn)i });
 		public object Files => new VCCollection(() => AllFiles(ItemList), VCFileStandIn.Names).AsCom();
-		public object Filters => new VCCollection(() => ItemList.OfType<VCFilterStandIn>(), f => new[] { ((VCFilterStandIn)f).Name }).AsCom();
+		public object Filters => VCFilterStandIn.FiltersAmong(ItemList);
 		public object Items => new VCCollection(() => ItemList, i => i is VCFilterStandIn f ? new[] { f.Name } : VCFileStandIn.Names(i)).AsCom();
 		public object AddFile(string bstrPath) => Com(VCFileStandIn.Add(this, ItemList, bstrPath));
 		public object AddFilter(string bstrFilterName) => Com(VCFilterStandIn.Add(this, ItemList, bstrFilterName));
@@ -179,8 +179,13 @@ namespace VisualStudioStandIn
 			_Project = project;
 		}
 
+		/// <summary>
+		/// The filters among a project's or filter's items.
+		/// </summary>
+		internal static object FiltersAmong(List<object> items) => new VCCollection(() => items.OfType<VCFilterStandIn>(), f => new[] { ((VCFilterStandIn)f).Name }).AsCom();
+
 		public void Remove() => Owner.Remove(this);
-		public object Filters => new VCCollection(() => ItemList.OfType<VCFilterStandIn>(), f => new[] { ((VCFilterStandIn)f).Name }).AsCom();
+		public object Filters => VCFilterStandIn.FiltersAmong(ItemList);
 		public object Files => new VCCollection(() => ItemList.OfType<VCFileStandIn>(), VCFileStandIn.Names).AsCom();
 		public object AddFilter(string bstrName) => Com(Add(_Project, ItemList, bstrName));
 		public object AddFile(string bstrPath) => Com(VCFileStandIn.Add(_Project, ItemList, bstrPath));
@@ -296,8 +301,9 @@ namespace VisualStudioStandIn
 				["ProjectName"] = _Project.Name,
 				["ProjectDir"] = _Project.ProjectDirectory + Path.DirectorySeparatorChar,
 			};
-			macros["OutDir"] = Regex.Replace(OutputDirectory, @"\$\((\w+)\)", m => macros.TryGetValue(m.Groups[1].Value, out var v) ? v : "");
-			return Regex.Replace(In, @"\$\((\w+)\)", m => macros.TryGetValue(m.Groups[1].Value, out var v) ? v : "");
+			string Expand(string text) => Regex.Replace(text, @"\$\((\w+)\)", m => macros.TryGetValue(m.Groups[1].Value, out var v) ? v : "");
+			macros["OutDir"] = Expand(OutputDirectory);
+			return Expand(In);
 		}
 	}
 
