@@ -190,7 +190,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ImmediateWindowFilterPassesCommandsOnUntilRemoved()
+		public void ImmediateWindowFilterPassesCommandsOnWhileDisabledAndUntilRemoved()
 		{
 			var completion = (IVsImmediateStatementCompletion2)Service;
 			var view = new TextView(new TextBuffer("x"));
@@ -198,21 +198,21 @@ namespace Tests
 			Assert.Equal(VSConstants.E_INVALIDARG, completion.EnableStatementCompletion(1, 0, 1, view.AsVs()));
 			Assert.Equal(1, completion.GetFilter(view.AsVs(), out _));
 
-			Assert.Equal(0, completion.InstallStatementCompletion(1, view.AsVs(), 1));
-			Assert.Equal(0, completion.EnableStatementCompletion(1, 0, 1, view.AsVs()));
+			Assert.Equal(0, completion.InstallStatementCompletion(1, view.AsVs(), 0));
 			Assert.Equal(0, completion.GetFilter(view.AsVs(), out var filter));
 			var target = (IOleCommandTarget)filter;
 			var group = VSConstants.VSStd2K;
+			Assert.Equal(0, completion.SetCompletionContext(_File, new TextBuffer(Code, _File).AsVs(), new[] { new TextSpan() }, null, view.AsVs()));
 			Assert.Equal(VSConstants.S_OK, target.Exec(ref group, (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD, 0, IntPtr.Zero, IntPtr.Zero));
 			Assert.Equal(new[] { (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD }, view.Editor.Executed);
 
-			Assert.Equal(0, completion.SetCompletionContext(_File, new TextBuffer(Code, _File).AsVs(), new[] { new TextSpan() }, null, view.AsVs()));
+			Assert.Equal(0, completion.EnableStatementCompletion(1, 0, 1, view.AsVs()));
 			target.Exec(ref group, (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD, 0, IntPtr.Zero, IntPtr.Zero);
 			Assert.Single(view.Editor.Executed);
 
-			Assert.Equal(0, completion.InstallStatementCompletion(0, view.AsVs(), 0));
+			Assert.Equal(0, completion.InstallStatementCompletion(0, view.AsVs(), 1));
 			Assert.Equal(VSConstants.E_FAIL, target.Exec(ref group, (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD, 0, IntPtr.Zero, IntPtr.Zero));
-			Assert.Equal(VSConstants.E_INVALIDARG, completion.InstallStatementCompletion(0, view.AsVs(), 0));
+			Assert.Equal(VSConstants.E_INVALIDARG, completion.InstallStatementCompletion(0, view.AsVs(), 1));
 		}
 
 		[Fact]

@@ -207,7 +207,11 @@ namespace Tests
 			Assert.Equal(2, prj.GetExcludedFilesForConfiguration("Debug|Win32", null).Length);
 			Assert.Equal(new[] { a.FullPath }, prj.GetExcludedFilesForConfiguration("Debug|Win32", ext => ext == ".c"));
 
-			Assert.Equal("", a.GetCustomPropertyValue("Debug|Win32", "ObjectFileName"));
+			var files = (VCCollection)ComProxy.Unwrap(_Solution.ProjectList[0].VCProject.Files);
+			var fileConfigurations = (VCCollection)ComProxy.Unwrap(((VCFileStandIn)ComProxy.Unwrap(files.Item("a.c"))).FileConfigurations);
+			var rule = (RuleStorage)ComProxy.Unwrap(((VCFileConfigurationStandIn)ComProxy.Unwrap(fileConfigurations.Item("Debug|Win32"))).Tool);
+			rule.Properties["ObjectFileName"] = "obj\\a.obj";
+			Assert.Equal("obj\\a.obj", a.GetCustomPropertyValue("Debug|Win32", "ObjectFileName"));
 			Assert.Null(a.GetCustomPropertyValue("Nope", "ObjectFileName"));
 			Assert.Throws<InvalidOperationException>(() => prj.TryGetFileByName("a.h").GetCustomPropertyValue("Debug|Win32", "ObjectFileName"));
 

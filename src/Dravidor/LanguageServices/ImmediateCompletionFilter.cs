@@ -18,6 +18,7 @@ namespace Dravidor.LanguageServices
 		readonly IVsTextView _View;
 		readonly LanguageServiceImpl _Service;
 		CompletionContext _CompletionContext;
+		bool _Enabled;
 
 		public class CompletionContext
 		{
@@ -46,11 +47,11 @@ namespace Dravidor.LanguageServices
 				return VSConstants.E_FAIL;
 
 			// A local copy keeps every check and call in this call on the same context, even if
-			// SetCompletionContext replaces it meanwhile.
-			var completionContext = _CompletionContext;
+			// SetCompletionContext replaces it meanwhile. A disabled filter uses no context.
+			var completionContext = _Enabled ? _CompletionContext : null;
 
-			// Completion commands are handled here only while a context with a source file is set;
-			// until then everything passes through to the next handler.
+			// Completion commands are handled here only while enabled with a context that has a
+			// source file set; otherwise everything passes through to the next handler.
 			if(completionContext?.Source != null && pguidCmdGroup == VsMenus.guidStandardCommandSet2K)
 			{
 				switch((VSConstants.VSStd2KCmdID)nCmdID)
@@ -135,6 +136,7 @@ namespace Dravidor.LanguageServices
 
 		public void EnableStatementCompletion(bool enable, int startIndex, int endIndex)
 		{
+			_Enabled = enable;
 		}
 
 		public void SetCompletionContext(string filePath, SourceFile src, IVsTextLines buffer, TextSpan[] curStatement, object context)

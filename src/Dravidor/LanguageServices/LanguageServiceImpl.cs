@@ -1163,11 +1163,13 @@ namespace Dravidor.LanguageServices
 		{
 			if (pCmdWinView == null)
 				return VSConstants.E_POINTER;
-			// A non-zero initial-enable flag registers a new filter for the view. A zero flag
-			// removes the view's filter and disposes it, and fails when there is none.
-			if (fInitialEnable != 0)
+			// A non-zero install flag registers a new filter for the view, enabled as the
+			// initial-enable flag says. A zero flag removes the view's filter and disposes it, and
+			// fails when there is none.
+			if (fInstall != 0)
 			{
 				var filter = new ImmediateCompletionFilter(this, pCmdWinView);
+				filter.EnableStatementCompletion(fInitialEnable != 0, 0, 0);
 				_ImmediateFilters[pCmdWinView] = filter;
 			}
 			else
