@@ -4,12 +4,14 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Dravidor.LanguageServices;
 using Dravidor.LanguageServices.Interfaces;
 using EngineStandIn;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Package;
+using Microsoft.VisualStudio.Progression;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 using VisualStudioStandIn;
@@ -30,6 +32,7 @@ namespace Tests
 		readonly CLanguage _Engine = new CLanguage();
 		readonly ILanguageServiceWrapper _Wrapper;
 		readonly string _File = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".c");
+		string _Header => Path.ChangeExtension(_File, ".h");
 
 		static void SetMode(int? mode)
 		{
@@ -51,6 +54,7 @@ namespace Tests
 		{
 			SetMode(null);
 			File.Delete(_File);
+			File.Delete(_Header);
 		}
 
 		LanguageService Service => (LanguageService)_Wrapper;
@@ -256,13 +260,21 @@ namespace Tests
 			Assert.Null(_Wrapper.LookupSourceBackend(_File));
 			Assert.False(_Wrapper.ReplaceBackendForRenamedFile(_File, "/src/new.c"));
 			var view = _Site.Editors.Open(_File);
-			Service.GetColorizer(view.Buffer.AsVs());
+			var plain = Service.GetColorizer(view.Buffer.AsVs());
 			var backend = (CBackend)_Wrapper.LookupSourceBackend(_File);
 			Assert.Equal(_File, backend.FilePath);
 
 			Assert.True(_Wrapper.ReplaceBackendForRenamedFile(_File, "/src/new.c"));
 			Assert.True(backend.Disposed);
 			Assert.Equal("/src/new.c", ((CBackend)_Wrapper.LookupSourceBackend(_File)).FilePath);
+
+			// Colorizers built before the rename, plain and extended, tokenize with the new backend.
+			Assert.Equal(new uint[] { 1, 1, 1 }, Colorize(plain, "int"));
+			_Engine.Extended = true;
+			File.WriteAllText(_Header, Code);
+			var extended = Service.GetColorizer(_Site.Editors.Open(_Header).Buffer.AsVs());
+			Assert.True(_Wrapper.ReplaceBackendForRenamedFile(_Header, "/src/new.h"));
+			Assert.Equal(new uint[] { 1, 1, 1 }, Colorize(extended, "int"));
 		}
 
 		[Fact]
@@ -295,6 +307,43 @@ namespace Tests
 			Assert.True(_Wrapper.ThemeWindow(new IntPtr(42)));
 		}
 
+		class Indicator : IEmbeddedProgressIndicator
+		{
+			public bool Initialized { get; private set; }
+			public readonly List<string> Statuses = new List<string>();
+			public int CurrentStep { set { } }
+			public bool IsIndeterminate { set { } }
+			public void Initialize(ProgressControlFormFactor formFactor, bool knownProgress, ProgressTask task) => Initialized = true;
+			public void Uninitialize() => Initialized = false;
+			public void CompleteTask(string text) { }
+			public void SetStepResult(int step, StepResult result) { }
+			public void SetPercentageBlocks(double[] blocks) { }
+			public void SetPercentage(int step, double fraction) { }
+			public void SetSubStatus(string text) => Statuses.Add(text);
+		}
+
+		class QueuedContext : SynchronizationContext
+		{
+			public readonly Queue<Action> Posted = new Queue<Action>();
+			public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue(() => d(state));
+		}
+
+		[Fact]
+		public void CodeMapProgressIsShownUntilCompleteAndNotAfter()
+		{
+			var indicator = new Indicator();
+			var context = new QueuedContext();
+			var progress = new ProgressReporter(ComProxy.Wrap<IGraphDocumentWindowPane>(new { EmbeddedProgressIndicator = indicator }), context, ComProxy.Wrap<ICodeMapCommand>(new { ProgressOpName = "Search" }));
+			progress.ReportProgress("first", 0.5);
+			progress.ReportProgress("late", -1);
+			context.Posted.Dequeue()();
+			Assert.True(indicator.Initialized);
+			progress.Complete();
+			context.Posted.Dequeue()();
+			Assert.False(indicator.Initialized);
+			Assert.Equal(new[] { "first" }, indicator.Statuses);
+		}
+
 		[Fact]
 		public void ListsCompareByItemsAndNullsAndIdsRoundTrip()
 		{
@@ -303,6 +352,7 @@ namespace Tests
 			Assert.False(LanguageServiceImpl.CompareLists(new[] { "a" }, new[] { "a", "b" }));
 			Assert.False(LanguageServiceImpl.CompareLists(null, new string[0]));
 			Assert.False(LanguageServiceImpl.CompareLists(new string[0], null));
+			Assert.True(LanguageServiceImpl.CompareLists<string>(null, null));
 
 			Assert.Equal("(a&lt;b&amp;&at;&leftb;x&rightb;)", CodeMapProvider.EscapeID("a<b&@(x)"));
 			Assert.Equal("a<b&@(x)", CodeMapProvider.UnescapeID(CodeMapProvider.EscapeID("a<b&@(x)")));

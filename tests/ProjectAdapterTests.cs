@@ -156,6 +156,8 @@ namespace Tests
 			fresh.AddFolder("x", null);
 			fresh.AddFolder("x", null);
 			Assert.Equal(2, fresh.Subfolders.Length);
+			prj.CreateVirtualFolder("Generated", null).AddFolder("x", null);
+			Assert.Equal(2, fresh.Subfolders.Length);
 			fresh.RemoveSubfolderByName("X");
 			Assert.Equal(2, fresh.Subfolders.Length);
 			fresh.RemoveSubfolderByName("x");

@@ -17,9 +17,9 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SeveritiesMapByNameAndSuggestionIsFatal()
+		public void SeveritiesMapByNameAndSuggestionIsAHint()
 		{
-			Assert.Equal(Severity.Fatal, WrapperConverters.Convert(SeverityWrapper.Suggestion));
+			Assert.Equal(Severity.Hint, WrapperConverters.Convert(SeverityWrapper.Suggestion));
 			Assert.Equal(Severity.Error, WrapperConverters.Convert(SeverityWrapper.Error));
 			Assert.Equal(Severity.Fatal, WrapperConverters.Convert(SeverityWrapper.Fatal));
 		}

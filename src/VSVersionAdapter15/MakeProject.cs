@@ -156,7 +156,8 @@ namespace VSVersionAdapter15
 					if (filter != null && !filter(ext))
 						continue;
 					// Each check below skips the file through continue: no per-file configuration
-					// list, no entry named cfgName, or that entry not excluded from build.
+					// list, no entry named cfgName, or that entry not excluded from build. A lookup
+					// that throws skips it too.
 					var files_cfgs = file.FileConfigurations as IVCCollection;
 					if (files_cfgs == null)
 						continue;
@@ -168,6 +169,7 @@ namespace VSVersionAdapter15
 				}
 				catch
 				{
+					continue;
 				}
 
 				files.Add(file.FullPath);
@@ -202,16 +204,17 @@ namespace VSVersionAdapter15
 		public IProjectFolder CreateVirtualFolder(string name, string filter)
 		{
 			var coll = (IVCCollection)_Project.Filters;
-			// An existing filter with this name is reused as is; the filter pattern is applied
-			// only when a new filter is created.
+			// An existing filter with this name is reused as is, and its wrapper looks up the
+			// entries it holds; the filter pattern is applied only when a new filter is created.
 			VCFilter f = (VCFilter)coll.Item(name);
+			bool created = f == null;
 			if (f == null)
 			{
 				f = (VCFilter)_Project.AddFilter(name);
 				if (filter != null)
 					f.Filter = filter;
 			}
-			return new Folder(f, true);
+			return new Folder(f, created);
 		}
 
 		public IProjectFolder TryCreateFolderWrapper(ProjectItem folder)

@@ -1,5 +1,6 @@
 // Part of the IntelliSense engine stand-in: a C tokenizer. State 1 means the line starts inside
 // a block comment.
+using System;
 using System.Collections.Generic;
 using Dravidor.LanguageServices.Interfaces;
 using Microsoft.VisualStudio.TextManager.Interop;
@@ -22,7 +23,17 @@ namespace EngineStandIn
 
 		public IEnumerable<UniversalTokenInfo> TokenizeLine(IVsTextLines buffer, string line, ref int state, ISourceFileBackend backend)
 		{
+			CheckBackend(backend);
 			return Tokenize(line ?? "", ref state);
+		}
+
+		/// <summary>
+		/// A backend the language service has disposed no longer stands for an open file.
+		/// </summary>
+		protected static void CheckBackend(ISourceFileBackend backend)
+		{
+			if ((backend as CBackend)?.Disposed == true)
+				throw new ObjectDisposedException(((CBackend)backend).FilePath);
 		}
 
 		public static List<UniversalTokenInfo> Tokenize(string line, ref int state)
@@ -133,6 +144,7 @@ namespace EngineStandIn
 	{
 		public IEnumerable<UniversalTokenInfo> TokenizeLineEx(IVsTextLines buffer, int line, string text, ref int state, ISourceFileBackend backend)
 		{
+			CheckBackend(backend);
 			return Tokenize(text ?? "", ref state);
 		}
 	}

@@ -15,7 +15,7 @@ namespace Dravidor.LanguageServices
 		readonly object _ColorizeSync = new object();
 		internal IVsTextLines Buffer;
 		private readonly ColorizerClosedHandler _CloseHandler;
-		private readonly ISourceFileBackend _SourceBackend;
+		internal ISourceFileBackend _SourceBackend;
 
 		public delegate void ColorizerClosedHandler(ColorizerImpl colorizer);
 

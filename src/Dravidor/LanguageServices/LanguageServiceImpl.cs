@@ -267,6 +267,9 @@ namespace Dravidor.LanguageServices
 
 		internal static bool CompareLists<T>(IList<T> list1, IList<T> list2)
 		{
+			if (list1 == null && list2 == null)
+				return true;
+
 			if (list1 == null && list2 != null)
 				return false;
 

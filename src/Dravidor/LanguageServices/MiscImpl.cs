@@ -67,7 +67,7 @@ namespace Dravidor.LanguageServices
 
 		IEnumerable<UniversalTokenInfo> _Tokens;
 		IEnumerator<UniversalTokenInfo> _TokenIterator;
-		private readonly ISourceFileBackend _Backend;
+		internal ISourceFileBackend _Backend;
 
 		public ScannerImpl(IVsTextLines buffer, IUniversalTokenizer tokenizer, ISourceFileBackend backend)
 		{

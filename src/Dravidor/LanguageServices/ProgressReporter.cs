@@ -11,6 +11,7 @@ namespace Dravidor.LanguageServices
 	{
 		readonly IGraphDocumentWindowPane Pane;
 		ProgressTask _CurrentTask;
+		bool _Completed;
 		readonly SynchronizationContext _SyncContext;
         ICodeMapCommand _Command;
         string _OpName;
@@ -25,6 +26,7 @@ namespace Dravidor.LanguageServices
 
         internal void Complete()
         {
+            _Completed = true;
             // Initialized is checked first, so a call when progress was never shown does nothing.
             if (Pane.EmbeddedProgressIndicator.Initialized)
             {
@@ -40,6 +42,10 @@ namespace Dravidor.LanguageServices
 
 		private void ReportProgressFromGUIThread(string text, double progress)
 		{
+			// A report processed after Complete comes too late and leaves the indicator alone.
+			if (_Completed)
+				return;
+
 			// Values from 0 to 1 inclusive are a fraction done; anything outside, such as -1,
 			// makes the bar indeterminate.
 			bool isKnownProgress = progress >= 0 && progress <= 1;

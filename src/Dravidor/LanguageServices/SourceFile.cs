@@ -41,14 +41,19 @@ namespace Dravidor.LanguageServices
 		}
 
 		/// <summary>
-		/// Disposes the current backend before creating one for the new path. The scanner and
-		/// colorizer built earlier keep the backend they were given.
+		/// Disposes the current backend before creating one for the new path, and hands the new
+		/// one to the scanner and colorizer built earlier.
 		/// </summary>
 		public void RecreateBackend(string newFilePath)
 		{
 			if(_Backend != null)
 				_Backend.Dispose();
 			_Backend = _InnerService.CreateSourceFileExtension(newFilePath);
+			if (_Colorizer != null)
+			{
+				_Colorizer._SourceBackend = _Backend;
+				((ScannerImpl)_Colorizer.Scanner)._Backend = _Backend;
+			}
 		}
 
 		//Provides a colorizer.
@@ -82,7 +87,7 @@ namespace Dravidor.LanguageServices
 			};
 
 			// Each call replaces the tracked source. An earlier source's Disposed event still
-			// reaches source_Disposed and clears _Source.
+			// reaches source_Disposed, which ignores it.
 			var res =  new SourceImpl(_Service, _TextBuffer, _Colorizer, oldInfo, this);
 			_Source = res;
 			res.Disposed += new EventHandler(source_Disposed);
@@ -96,6 +101,8 @@ namespace Dravidor.LanguageServices
         /// </summary>
         void source_Disposed(object sender, EventArgs e)
         {
+            if (sender != _Source)
+                return;
             _Source = null;
             if (_Colorizer == null && _CloseHandler != null)
                 _CloseHandler(this);

@@ -42,10 +42,9 @@ namespace Dravidor.LanguageServices
                 case SeverityWrapper.Error:
                     return Severity.Error;
                 case SeverityWrapper.Suggestion:
-                    // SeverityWrapper.Suggestion maps to Severity.Fatal, not to a suggestion
-                    // level, so a suggestion from the extension reaches the environment as the
-                    // most severe kind.
-                    return Severity.Fatal;
+                    // The environment has no suggestion level, so a suggestion reaches it as its
+                    // mildest kind.
+                    return Severity.Hint;
                 case SeverityWrapper.Warning:
                     return Severity.Warning;
                 case SeverityWrapper.Hint:

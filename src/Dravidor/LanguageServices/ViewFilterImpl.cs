@@ -269,6 +269,7 @@ namespace Dravidor.LanguageServices
                             // SURROUNDWITH makes the client capture the selected text so it can be
                             // placed inside the snippet later.
                             ExpansionManager.InvokeInsertionUI(TextView, _ExpansionClient, langService, null, 0, 0, null, 0, 0, (nCmdId == (uint)VSConstants.VSStd2KCmdID.SURROUNDWITH) ? "Surround With" : "Insert Snippet", null);
+                            return VSConstants.S_OK;
                         }
                     }
                 }
