@@ -296,9 +296,9 @@ namespace VSVersionAdapter15
 				{
 					// An existing filter with the same name is returned instead of adding a
 					// duplicate; lookup errors fall through to creating it.
-					var xurr = ((IVCCollection)_Project._Project.Filters).Item(name) as VCFilter;
-					if (xurr != null)
-						return new Folder(xurr, false);
+					var existingFilter = ((IVCCollection)_Project._Project.Filters).Item(name) as VCFilter;
+					if (existingFilter != null)
+						return new Folder(existingFilter, false);
 				}
 				catch
 				{

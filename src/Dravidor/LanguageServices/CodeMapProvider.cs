@@ -37,17 +37,17 @@ namespace Dravidor.LanguageServices
         {
             // The most recently activated diagram is reused whatever project it belongs to; a new
             // document is made only when none exists.
-            var sod = _GraphDocumentManager.MostRecentlyActivated;
+            var window = _GraphDocumentManager.MostRecentlyActivated;
             
-            if (sod == null)
+            if (window == null)
             {
-                sod = _GraphDocumentManager.CreateNewDgmlDocument("DravidorCodeMap.dgml");
+                window = _GraphDocumentManager.CreateNewDgmlDocument("DravidorCodeMap.dgml");
 
                 // Failing to load or merge the template is ignored, leaving a plain diagram;
                 // layout changes are resumed in every case.
                 try
                 {
-                    sod.BeginIgnoreLayoutChanges();
+                    window.BeginIgnoreLayoutChanges();
 
                     //We have to manually add this extra schema.
                     //Unlike Microsoft.VisualStudio.Progression.Implementation.GraphDocumentManager.CreateNewDgmlDocument, 
@@ -62,31 +62,31 @@ namespace Dravidor.LanguageServices
                         using (var file = devenvAssembly.GetManifestResourceStream("Microsoft.VisualStudio.Progression.Resources.StandardTemplate.dgml"))
                         {
                             var g = Graph.Load(file, DgmlCommonSchema.Schema);
-                            sod.Graph.Merge(g);
+                            window.Graph.Merge(g);
                         }
                     }
                     // The schema is added after the merge, so it is present whether or not the
                     // template assembly was found.
-                    sod.Graph.AddSchema(DgmlCommonSchema.Schema);
+                    window.Graph.AddSchema(DgmlCommonSchema.Schema);
                 }
                 catch
                 {
                 }
                 finally
                 {
-                    sod.EndIgnoreLayoutChanges();
+                    window.EndIgnoreLayoutChanges();
                 }
             }
 
             
-            sod.Show();
-            CodeMapWindowWrapper dd;
+            window.Show();
+            CodeMapWindowWrapper wrapper;
             // A window opened through this method may not have passed through
             // OnGraphDocumentCreated, so a wrapper is created on demand.
-            if (!_WrapperDict.TryGetValue(sod, out dd))
-                _WrapperDict[sod] = dd = new CodeMapWindowWrapper(sod, this);
+            if (!_WrapperDict.TryGetValue(window, out wrapper))
+                _WrapperDict[window] = wrapper = new CodeMapWindowWrapper(window, this);
             
-            return dd;
+            return wrapper;
         }
 
         Dictionary<IGraphDocumentWindowPane, CodeMapWindowWrapper> _WrapperDict = new Dictionary<IGraphDocumentWindowPane, CodeMapWindowWrapper>();
@@ -543,21 +543,21 @@ namespace Dravidor.LanguageServices
         {
             get
             {
-                var dd = new Dictionary<CodeMapNodeType, bool>();
-                foreach (var gg in Pane.Selection.Where(n => n is GraphNode))
+                var nodeTypes = new Dictionary<CodeMapNodeType, bool>();
+                foreach (var node in Pane.Selection.Where(n => n is GraphNode))
                 {
-                    var v = (gg as GraphNode)[DgmlProperties.Language] as string;
+                    var v = (node as GraphNode)[DgmlProperties.Language] as string;
                     Guid g;
                     // Only nodes tagged with this provider's language GUID count, so nodes from
                     // other languages in the same diagram do not enable these commands.
                     if (v == null || !Guid.TryParse(v, out g) || g != Provider.LanguageId)
                         continue;
-                    dd[CodeMapProvider.GetNodeType(gg as GraphNode)] = true;
+                    nodeTypes[CodeMapProvider.GetNodeType(node as GraphNode)] = true;
                 }
 
                 // The dictionary removes duplicates, so each node type appears once however many
                 // nodes of it are selected.
-                return dd.Keys;
+                return nodeTypes.Keys;
             }
         }
 

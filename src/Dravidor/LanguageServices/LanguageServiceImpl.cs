@@ -91,7 +91,7 @@ namespace Dravidor.LanguageServices
 					// GetDocumentInfo hands back an IUnknown that carries a reference.
 					// GetObjectForIUnknown takes its own reference, so the raw pointer is released
 					// in finally whether or not the document is text.
-					_Owner._RunningDocumentTable.GetDocumentInfo(docCookie, out uint flags, out uint edit, out uint cookie, out string name, out IVsHierarchy h, out uint id, out pData);
+					_Owner._RunningDocumentTable.GetDocumentInfo(docCookie, out uint flags, out uint readLocks, out uint editLocks, out string name, out IVsHierarchy h, out uint id, out pData);
 					if(pData!= IntPtr.Zero)
 					{
 						IVsTextLines lines = Marshal.GetObjectForIUnknown(pData) as IVsTextLines;
@@ -205,8 +205,8 @@ namespace Dravidor.LanguageServices
 
 				if(arg == null)
 				{
-					ParseResult nf = _InnerService.Parser.ParseSource(wrapper, false, false);
-					src.CachedArgumentHint = arg = nf.ArgumentHint;
+					ParseResult result = _InnerService.Parser.ParseSource(wrapper, false, false);
+					src.CachedArgumentHint = arg = result.ArgumentHint;
 				}
 
 
@@ -235,10 +235,10 @@ namespace Dravidor.LanguageServices
 				case Microsoft.VisualStudio.Package.ParseReason.DisplayMemberList:
 				case Microsoft.VisualStudio.Package.ParseReason.QuickInfo:
 				case Microsoft.VisualStudio.Package.ParseReason.Goto:
-					var tokens = _InnerService.Parser.ParseSource(wrapper, req.Sink.BraceMatching, req.Sink.HiddenRegions);
-					if(tokens.Braces != null && req.Sink.BraceMatching)
+					var result = _InnerService.Parser.ParseSource(wrapper, req.Sink.BraceMatching, req.Sink.HiddenRegions);
+					if(result.Braces != null && req.Sink.BraceMatching)
 					{
-						foreach (var match in tokens.Braces)
+						foreach (var match in result.Braces)
 						{
 							var matches = WrapperConverters.Convert(match);
 							// Only groups of two or more spans are passed to MatchMultiple. The
@@ -250,16 +250,16 @@ namespace Dravidor.LanguageServices
 								(req.Sink as SourceImpl.AuthoringSinkImpl).HandleMatchedTokens(matches);
 						}
 					}
-					if(tokens.Errors != null && req.Sink is SourceImpl.AuthoringSinkImpl)
+					if(result.Errors != null && req.Sink is SourceImpl.AuthoringSinkImpl)
 					{
-						(req.Sink as SourceImpl.AuthoringSinkImpl).SetErrors(tokens.Errors);
+						(req.Sink as SourceImpl.AuthoringSinkImpl).SetErrors(result.Errors);
 					}
-					if (tokens.HiddenRegions != null && req.Sink.HiddenRegions)
+					if (result.HiddenRegions != null && req.Sink.HiddenRegions)
 					{
-						(req.Sink as SourceImpl.AuthoringSinkImpl)?.HandleHiddenRegions(tokens.HiddenRegions);
+						(req.Sink as SourceImpl.AuthoringSinkImpl)?.HandleHiddenRegions(result.HiddenRegions);
 					}
 
-					return new CustomAuthoringScope(tokens, req.View, this, src);
+					return new CustomAuthoringScope(result, req.View, this, src);
 			}
 
 			return new CustomAuthoringScope(new ParseResult(), req.View, this, src);
@@ -686,8 +686,8 @@ namespace Dravidor.LanguageServices
 		{
 			if (buffer is IVsUserData user)
 			{
-				Guid unprintableSplitterSignature = new Guid(watchWindowBufferSignature);
-				user.GetData(ref unprintableSplitterSignature, out var result);
+				Guid watchWindowSignature = new Guid(watchWindowBufferSignature);
+				user.GetData(ref watchWindowSignature, out var result);
 				// A buffer counts as a watch-window buffer only when its user data under this GUID
 				// is the int 1.
 				if (result is int && (int)result == 1)

@@ -270,9 +270,9 @@ namespace Dravidor.LanguageServices
         {
             // The hint is swapped out atomically, so it is disposed only once even if Dispose is
             // entered twice.
-            var args = Interlocked.Exchange(ref CachedArgumentHint, null);
-            if (args != null)
-                args.Dispose();
+            var hint = Interlocked.Exchange(ref CachedArgumentHint, null);
+            if (hint != null)
+                hint.Dispose();
 
             if(_SmartTagBackend!=null)
             {

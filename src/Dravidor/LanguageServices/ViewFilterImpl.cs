@@ -565,9 +565,9 @@ namespace Dravidor.LanguageServices
                 var backend = _Source.SourceFile.Backend;
                 if(backend != null)
                 {
-                    var prevEdits = backend.ReformatSpan(_View, _Source, ts[0], true);
-                    if(prevEdits != null)
-                        _Source.CommitChangeList(prevEdits, _View);
+                    var edits = backend.ReformatSpan(_View, _Source, ts[0], true);
+                    if(edits != null)
+                        _Source.CommitChangeList(edits, _View);
                 }
 
                 return VSConstants.S_OK;
