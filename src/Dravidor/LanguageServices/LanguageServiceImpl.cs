@@ -450,23 +450,23 @@ namespace Dravidor.LanguageServices
 				{
 					case SeverityWrapper.Note:
 						category = TaskErrorCategory.Message;
-						marker = 0;
+						marker = Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE.MARKER_INVISIBLE;
 						break;
 					case SeverityWrapper.Warning:
 						category = TaskErrorCategory.Warning;
-						marker = (Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE)11;
+						marker = (Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE)Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE2.MARKER_WARNING;
 						break;
 					case SeverityWrapper.Error:
 					// Unlisted severities, Fatal included, are shown as errors.
 					default:
 						category = TaskErrorCategory.Error;
-						marker = (Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE)5;
+						marker = Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE.MARKER_CODESENSE_ERROR;
 						break;
 				}
 
 				// Records from another file get their own marker type, whatever their severity.
 				if (!sameFile)
-					marker = (Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE)6;
+					marker = Microsoft.VisualStudio.TextManager.Interop.MARKERTYPE.MARKER_OTHER_ERROR;
 
 				if (_IconProvider != null)
 				{
@@ -624,14 +624,14 @@ namespace Dravidor.LanguageServices
 			{
 				if (_Shell is IVsUIShell5 && _ThemeColor != null)
 				{
-					// cdElement 1 is looked up as the background colour. If the primary theme name
+					// The background element is looked up as the background colour. If the primary theme name
 					// yields nothing, the backup name is tried.
-					var color = GetThemeColorRaw((IVsUIShell5)_Shell, guidColorizedSignatureHelp, _ThemeColor, cdElement == 1);
+					var color = GetThemeColorRaw((IVsUIShell5)_Shell, guidColorizedSignatureHelp, _ThemeColor, cdElement == (int)__tagVSCOLORDATA.CD_BACKGROUND);
 					if (color == null && _BackupThemeColor != null)
-						color = GetThemeColorRaw((IVsUIShell5)_Shell, guidColorizedSignatureHelp, _BackupThemeColor, cdElement == 1);
+						color = GetThemeColorRaw((IVsUIShell5)_Shell, guidColorizedSignatureHelp, _BackupThemeColor, cdElement == (int)__tagVSCOLORDATA.CD_BACKGROUND);
 					// A themed background of exactly 0 is replaced by the plain-text background,
 					// when one exists.
-					if (cdElement == 1 && color != null && color == 0)
+					if (cdElement == (int)__tagVSCOLORDATA.CD_BACKGROUND && color != null && color == 0)
 					{
 						var text = GetThemeColorRaw((IVsUIShell5)_Shell, LanguageServiceImpl.guidPlainTextCategory, "Plain Text", true);
 						if (text != null)
@@ -761,7 +761,7 @@ namespace Dravidor.LanguageServices
 		{
 			try
 			{
-				uint dword = shell.GetThemedColor(ref guid, name, (isBackground ? (uint)0 : (uint)1));
+				uint dword = shell.GetThemedColor(ref guid, name, (uint)(isBackground ? __THEMEDCOLORTYPE.TCT_Background : __THEMEDCOLORTYPE.TCT_Foreground));
 				// 0xFF000000 from GetThemedColor is treated as "no colour", and so is any
 				// exception. In both cases the result is Color.Empty.
 				if (dword == 0xFF000000)
@@ -779,7 +779,7 @@ namespace Dravidor.LanguageServices
 		{
 			try
 			{
-				uint dword = shell.GetThemedColor(ref guid, name, (isBackground ? (uint)0 : (uint)1));
+				uint dword = shell.GetThemedColor(ref guid, name, (uint)(isBackground ? __THEMEDCOLORTYPE.TCT_Background : __THEMEDCOLORTYPE.TCT_Foreground));
 				// Same rule as GetThemeColor: 0xFF000000 or an exception gives null instead of a
 				// value.
 				if (dword == 0xFF000000)
@@ -807,10 +807,10 @@ namespace Dravidor.LanguageServices
 			// Shell system colours are read first as fallbacks. When IVsUIShell5 is available they
 			// are overwritten by themed colours, which may be Empty. Without it the list colours
 			// stay Empty.
-			ccs.ToolTipColor = GetShellColor(shell, unchecked((__VSSYSCOLOREX)(-127)));
-			ccs.ToolTipText = GetShellColor(shell, unchecked((__VSSYSCOLOREX)(-128)));
-			ccs.ToolTipFrame = GetShellColor(shell, unchecked((__VSSYSCOLOREX)(-126)));
-			ccs.HyperlinkColor = GetShellColor(shell, unchecked((__VSSYSCOLOREX)(-101)));
+			ccs.ToolTipColor = GetShellColor(shell, __VSSYSCOLOREX.VSCOLOR_SCREENTIP_BACKGROUND);
+			ccs.ToolTipText = GetShellColor(shell, __VSSYSCOLOREX.VSCOLOR_SCREENTIP_TEXT);
+			ccs.ToolTipFrame = GetShellColor(shell, __VSSYSCOLOREX.VSCOLOR_SCREENTIP_BORDER);
+			ccs.HyperlinkColor = GetShellColor(shell, __VSSYSCOLOREX.VSCOLOR_PANEL_HYPERLINK);
 
 			ccs.ListColor = Color.Empty;
 			ccs.ListTextColor = Color.Empty;
@@ -839,7 +839,7 @@ namespace Dravidor.LanguageServices
 			try
 			{
 				Guid rguidCategory = new Guid("{C1614BB1-734F-4a31-BD42-5AE6275E16D2}");
-				ErrorHandler.ThrowOnFailure(storage.OpenCategory(ref rguidCategory, 3U));
+				ErrorHandler.ThrowOnFailure(storage.OpenCategory(ref rguidCategory, (uint)(__FCSTORAGEFLAGS.FCSF_READONLY | __FCSTORAGEFLAGS.FCSF_LOADDEFAULTS)));
 				try
 				{
 					LOGFONTW[] pLOGFONT = new LOGFONTW[1];
@@ -1091,7 +1091,7 @@ namespace Dravidor.LanguageServices
 			if (openDoc != null)
 			{
 				Guid reason = _InnerService.GetType().GUID;
-				stateContext = openDoc.SetNewDocumentState(1, ref reason);
+				stateContext = openDoc.SetNewDocumentState((uint)__VSNEWDOCUMENTSTATE.NDS_Provisional, ref reason);
 			}
 
 			IVsTextView view;
@@ -1155,8 +1155,8 @@ namespace Dravidor.LanguageServices
 			if (filter == null)
 			{
 				ppFilter = null;
-				// 1 is S_FALSE: there is no filter for this view.
-				return 1;
+				// There is no filter for this view.
+				return VSConstants.S_FALSE;
 			}
 			ppFilter = filter;
 			return 0;
@@ -1193,7 +1193,7 @@ namespace Dravidor.LanguageServices
 				return VSConstants.E_INVALIDARG;
 			var src = ProvideSourceFile(pBuffer, true);
 			if (src == null)
-				return 1;
+				return VSConstants.S_FALSE;
 			filter.SetCompletionContext(pszFilePath, src, pBuffer, ptsCurStatement, punkContext);
 			return 0;
 		}

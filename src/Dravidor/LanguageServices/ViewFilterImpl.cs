@@ -149,8 +149,8 @@ namespace Dravidor.LanguageServices
                         return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
                 }
 
-                // This id is reported as enabled whether or not a backend exists.
-                if(nCmdId == 150)
+                // A left click is reported as enabled whether or not a backend exists.
+                if(nCmdId == (uint)VSConstants.VSStd2KCmdID.ECMD_LEFTCLICK)
                 {
                     return (int)(OLECMDF.OLECMDF_ENABLED | OLECMDF.OLECMDF_SUPPORTED);
                 }
@@ -479,9 +479,9 @@ namespace Dravidor.LanguageServices
 
         public override int GetWordExtent(int line, int index, uint flags, TextSpan[] span)
         {
-            // Only when this flag bit is set does the backend supply an expression span in place
-            // of the word extent.
-            if ((flags & 0x8) != 0)
+            // Only when an expression is asked for does the backend supply its span in place of
+            // the word extent.
+            if ((flags & (uint)WORDEXTFLAGS.WORDEXT_FINDEXPRESSION) != 0)
             {
                 var backend = _Source.SourceFile.Backend;
                 if (backend != null)
