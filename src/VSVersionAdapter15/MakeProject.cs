@@ -183,13 +183,12 @@ namespace VSVersionAdapter15
 			get
 			{
 				List<string> referenced = new List<string>();
-				var solution = ((_Solution)this._Solution);
-				foreach(var build_dep in solution.SolutionBuild.BuildDependencies)
+				foreach(BuildDependency build_dep in this._Solution.SolutionBuild.BuildDependencies)
 				{
 					// The solution's dependency entries are matched to this project by comparing
 					// the dependency project's FileName with the stored project file name.
-					if((build_dep as BuildDependency).Project != null && (build_dep as BuildDependency).Project.FileName == this._ProjectFile)
-						foreach(Project ref_prj in (object[])(build_dep as BuildDependency).RequiredProjects)
+					if(build_dep.Project != null && build_dep.Project.FileName == this._ProjectFile)
+						foreach(Project ref_prj in (object[])build_dep.RequiredProjects)
 							referenced.Add(ref_prj.FileName);
 				}
 				return referenced.ToArray();
@@ -198,7 +197,7 @@ namespace VSVersionAdapter15
 
 		public object Object
 		{
-			get { return (Project)this._Project.Object; }
+			get { return this._Project.Object; }
 		}
 
 		public IProjectFolder CreateVirtualFolder(string name, string filter)
@@ -252,7 +251,7 @@ namespace VSVersionAdapter15
 		public void AddProjectReference(Project prj)
 		{
 			VCReferences rs = this._Project.VCReferences as VCReferences;
-			var reference = (VCProjectReference)rs.AddProjectReference(prj);
+			rs.AddProjectReference(prj);
 		}
 
 		public IProjectFile TryGetFileByName(string name)

@@ -152,6 +152,8 @@ namespace VisualStudioStandIn
 	{
 		public readonly Project Project;
 
+		protected override string Interface => "VCProjectItem";
+
 		public VCProjectReferenceStandIn(Project project)
 		{
 			Project = project;

@@ -544,15 +544,15 @@ namespace Dravidor.LanguageServices
             get
             {
                 var nodeTypes = new Dictionary<CodeMapNodeType, bool>();
-                foreach (var node in Pane.Selection.Where(n => n is GraphNode))
+                foreach (GraphNode node in Pane.Selection.Where(n => n is GraphNode))
                 {
-                    var v = (node as GraphNode)[DgmlProperties.Language] as string;
+                    var v = node[DgmlProperties.Language] as string;
                     Guid g;
                     // Only nodes tagged with this provider's language GUID count, so nodes from
                     // other languages in the same diagram do not enable these commands.
                     if (v == null || !Guid.TryParse(v, out g) || g != Provider.LanguageId)
                         continue;
-                    nodeTypes[CodeMapProvider.GetNodeType(node as GraphNode)] = true;
+                    nodeTypes[CodeMapProvider.GetNodeType(node)] = true;
                 }
 
                 // The dictionary removes duplicates, so each node type appears once however many
@@ -576,13 +576,13 @@ namespace Dravidor.LanguageServices
                 {
                     var oldNode = Pane.Graph.Nodes.Get(CodeMapProvider.EscapeID(_EntityAtCursorLocation));
                     if (oldNode != null)
-                        oldNode[GraphObjectExtensions.IsCursorLocation] = (object)false;
+                        oldNode[GraphObjectExtensions.IsCursorLocation] = false;
                 }
                 if (selectedEntityId != null)
                 {
                     var newNode = Pane.Graph.Nodes.Get(CodeMapProvider.EscapeID(selectedEntityId));
                     if (newNode != null)
-                        newNode[GraphObjectExtensions.IsCursorLocation] = (object)true;
+                        newNode[GraphObjectExtensions.IsCursorLocation] = true;
                 }
 
                 // The new entity is stored only when both updates succeed; after an exception the

@@ -118,7 +118,7 @@ namespace Dravidor.LanguageServices
 
         public static TokenInfo Convert(UniversalTokenInfo wrapper)
         {
-            var result = new TokenInfo
+            return new TokenInfo
             {
                 Color = (TokenColor)wrapper.Color,
                 EndIndex = wrapper.EndIndex,
@@ -127,13 +127,11 @@ namespace Dravidor.LanguageServices
                 Trigger = Convert(wrapper.Trigger),
                 Type = Convert(wrapper.Type)
             };
-
-            return result;
         }
 
         public static UniversalTokenInfo Convert(TokenInfo info)
         {
-            var wrapper = new UniversalTokenInfo
+            return new UniversalTokenInfo
             {
                 Color = (uint)info.Color,
                 EndIndex = info.EndIndex,
@@ -142,8 +140,6 @@ namespace Dravidor.LanguageServices
                 Trigger = Convert(info.Trigger),
                 Type = Convert(info.Type)
             };
-
-            return wrapper;
         }
 
         public static void Convert(UniversalTokenInfo wrapper, TokenInfo result)

@@ -326,16 +326,6 @@ namespace Microsoft.VisualStudio.VCProjectEngine
         object AddProjectReference([In] [MarshalAs(UnmanagedType.IDispatch)] object proj);
     }
 
-    /// <summary>
-    /// Declared without members; it serves only as the type of a reference that AddProjectReference makes.
-    /// </summary>
-    [ComImport]
-    [Guid("5F6F17FB-DBB8-4456-A153-48E862723A68")]
-    [TypeIdentifier]
-    public interface VCProjectReference : VCProjectItem
-    {
-    }
-
     [TypeIdentifier("2FA4AAA3-0285-495E-AC12-8239B65791EA", "Microsoft.VisualStudio.VCProjectEngine.debugOption")]
     public enum debugOption
     {
