@@ -54,12 +54,12 @@ namespace Dravidor.LanguageServices
                     //IGraphDocumentManager.CreateNewDgmlDocument doesn't add DgmlCommonSchema.Schema or a Graph Category named "Code". 
                     //We have to do it manually.
                     
-                    var devenvAssembly = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.FullName.StartsWith("Microsoft.VisualStudio.ArchitectureExplorerPackage")).FirstOrDefault();
-                    if (devenvAssembly != null)
+                    var templateAssembly = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.FullName.StartsWith("Microsoft.VisualStudio.ArchitectureExplorerPackage")).FirstOrDefault();
+                    if (templateAssembly != null)
                     {
                         //Get the template for the code graph and merge it with the empty one. Since merger occurs inplace, 
                         //you will get a w/c template enriched with custom ctegories mined from the template.
-                        using (var file = devenvAssembly.GetManifestResourceStream("Microsoft.VisualStudio.Progression.Resources.StandardTemplate.dgml"))
+                        using (var file = templateAssembly.GetManifestResourceStream("Microsoft.VisualStudio.Progression.Resources.StandardTemplate.dgml"))
                         {
                             var g = Graph.Load(file, DgmlCommonSchema.Schema);
                             window.Graph.Merge(g);

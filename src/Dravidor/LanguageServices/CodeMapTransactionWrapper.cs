@@ -19,11 +19,11 @@ namespace Dravidor.LanguageServices
 		CodeMapWindowWrapper _Window;
 		bool _Completed;
 		string _PendingInfoMessage;
-		public CodeMapTransactionWrapper(CodeMapWindowWrapper window, Graph newGraph, ICodeMapNode[] codeMapNode)
+		public CodeMapTransactionWrapper(CodeMapWindowWrapper window, Graph newGraph, ICodeMapNode[] inputNodes)
 		{
 			_Window = window;
 			_NewGraph = newGraph;
-			_InputNodes = codeMapNode;
+			_InputNodes = inputNodes;
 		}
 
 		public ICodeMapNode[] SelectedNodes

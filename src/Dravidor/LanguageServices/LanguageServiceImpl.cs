@@ -922,8 +922,8 @@ namespace Dravidor.LanguageServices
 		{
 			CodeVisualSettings ret = new CodeVisualSettings();
 			Guid category = GetTextManagerID();
-			var plainTextStorage = GetService(typeof(IVsFontAndColorStorage)) as IVsFontAndColorStorage;
-			if (plainTextStorage is IVsFontAndColorStorage storage)
+			var colorStorage = GetService(typeof(IVsFontAndColorStorage)) as IVsFontAndColorStorage;
+			if (colorStorage is IVsFontAndColorStorage storage)
 			{
 				// Each category is opened read-only with defaults and closed in finally. A missing
 				// item leaves its colour at the default.
@@ -944,7 +944,7 @@ namespace Dravidor.LanguageServices
 					}
 			}
 			Guid plainTextCategory = guidPlainTextCategory;
-			if (plainTextStorage is IVsFontAndColorStorage storage2 && ErrorHandler.Succeeded(storage2.OpenCategory(ref plainTextCategory, (uint)(__FCSTORAGEFLAGS.FCSF_READONLY | __FCSTORAGEFLAGS.FCSF_LOADDEFAULTS))))
+			if (colorStorage is IVsFontAndColorStorage storage2 && ErrorHandler.Succeeded(storage2.OpenCategory(ref plainTextCategory, (uint)(__FCSTORAGEFLAGS.FCSF_READONLY | __FCSTORAGEFLAGS.FCSF_LOADDEFAULTS))))
 			{
 				try
 				{
@@ -970,7 +970,7 @@ namespace Dravidor.LanguageServices
 				}
 			}
 			Guid textEditorCategory = guidTextEditorCategory;
-			if (plainTextStorage is IVsFontAndColorStorage storage3 && ErrorHandler.Succeeded(storage3.OpenCategory(ref textEditorCategory, (uint)(__FCSTORAGEFLAGS.FCSF_READONLY | __FCSTORAGEFLAGS.FCSF_LOADDEFAULTS))))
+			if (colorStorage is IVsFontAndColorStorage storage3 && ErrorHandler.Succeeded(storage3.OpenCategory(ref textEditorCategory, (uint)(__FCSTORAGEFLAGS.FCSF_READONLY | __FCSTORAGEFLAGS.FCSF_LOADDEFAULTS))))
 			{
 				try
 				{
@@ -1427,15 +1427,15 @@ namespace Dravidor.LanguageServices
 			{
 				if(w is DockPanel d && w.GetType().Name == "WpfMultiViewHost")
 				{
-					var tb = GetThemedColor(new Guid("{624ed9c3-bdfd-41fa-96c3-7c824ea32e3d}"), "ComboBoxBackground", true);
+					var background = GetThemedColor(new Guid("{624ed9c3-bdfd-41fa-96c3-7c824ea32e3d}"), "ComboBoxBackground", true);
 					// This packs the colour back into COLORREF order. For example, R=0x10, G=0x20,
 					// B=0x30 gives 0x302010.
-					var colorref = (uint)tb.B << 16 | (uint)tb.G << 8 | (uint)tb.R;
+					var colorref = (uint)background.B << 16 | (uint)background.G << 8 | (uint)background.R;
 
 					var handle = ((IVsUIShell5)_Shell).CreateThemedImageList(GetImageList().Handle, colorref);
-					var snb = new DravidorVsWpfGUI.SmartNavigationBar(this, handle, host.HostControl);
-					d.Children.Insert(0, snb);
-					return snb;
+					var bar = new DravidorVsWpfGUI.SmartNavigationBar(this, handle, host.HostControl);
+					d.Children.Insert(0, bar);
+					return bar;
 				}
 			}
 

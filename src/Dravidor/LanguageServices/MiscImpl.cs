@@ -81,17 +81,16 @@ namespace Dravidor.LanguageServices
 			if (tokenInfo == null)
 				return false;
 
-			var it = _TokenIterator;
 			// The line is tokenized only on the first call after SetSource; later calls advance
 			// the same enumerator.
-			if (_Tokens == null || it == null)
+			if (_Tokens == null || _TokenIterator == null)
 			{
 				if (Tokenizer == null)
 					return false;
 				_Tokens = Tokenizer.TokenizeLine(Buffer, _CurrentSourceLine, ref state, _Backend);
 				if (_Tokens == null)
 					return false;
-				_TokenIterator = it = _Tokens.GetEnumerator();
+				_TokenIterator = _Tokens.GetEnumerator();
 			}
 
 			// False ends the line, and the iterator is kept, so more calls also return false until

@@ -78,7 +78,7 @@ namespace Dravidor.LanguageServices
 				ProvideColorizer();
 
 			var commenter = _InnerService.Commenter;
-			CommentInfo oldInfo = new CommentInfo()
+			CommentInfo commentInfo = new CommentInfo()
 			{ 
 				BlockEnd = commenter.BlockEnd,
 				BlockStart = commenter.BlockStart,
@@ -88,7 +88,7 @@ namespace Dravidor.LanguageServices
 
 			// Each call replaces the tracked source. An earlier source's Disposed event still
 			// reaches source_Disposed, which ignores it.
-			var res =  new SourceImpl(_Service, _TextBuffer, _Colorizer, oldInfo, this);
+			var res =  new SourceImpl(_Service, _TextBuffer, _Colorizer, commentInfo, this);
 			_Source = res;
 			res.Disposed += new EventHandler(source_Disposed);
 			return res;

@@ -55,24 +55,24 @@ namespace Dravidor.LanguageServices
             return (Severity)wrapper;
         }
 
-        public static TokenTriggersWrapper Convert(TokenTriggers wrapper)
+        public static TokenTriggersWrapper Convert(TokenTriggers triggers)
         {
             // Any environment trigger flag without a named counterpart here is dropped, so a round
             // trip through both converters can lose bits.
             TokenTriggersWrapper result = 0;
-            if ((wrapper & TokenTriggers.MatchBraces) != 0)
+            if ((triggers & TokenTriggers.MatchBraces) != 0)
                 result |= TokenTriggersWrapper.MatchBraces;
-            if ((wrapper & TokenTriggers.MemberSelect) != 0)
+            if ((triggers & TokenTriggers.MemberSelect) != 0)
                 result |= TokenTriggersWrapper.MemberSelect;
-            if ((wrapper & TokenTriggers.MethodTip) != 0)
+            if ((triggers & TokenTriggers.MethodTip) != 0)
                 result |= TokenTriggersWrapper.MethodTip;
-            if ((wrapper & TokenTriggers.Parameter) != 0)
+            if ((triggers & TokenTriggers.Parameter) != 0)
                 result |= TokenTriggersWrapper.Parameter;
-            if ((wrapper & TokenTriggers.ParameterEnd) != 0)
+            if ((triggers & TokenTriggers.ParameterEnd) != 0)
                 result |= TokenTriggersWrapper.ParameterEnd;
-            if ((wrapper & TokenTriggers.ParameterNext) != 0)
+            if ((triggers & TokenTriggers.ParameterNext) != 0)
                 result |= TokenTriggersWrapper.ParameterNext;
-            if ((wrapper & TokenTriggers.ParameterStart) != 0)
+            if ((triggers & TokenTriggers.ParameterStart) != 0)
                 result |= TokenTriggersWrapper.ParameterStart;
             return result;
         }
@@ -97,9 +97,9 @@ namespace Dravidor.LanguageServices
             }
         }
 
-        public static TokenTypeWrapper Convert(TokenType wrapper)
+        public static TokenTypeWrapper Convert(TokenType type)
         {
-            switch (wrapper)
+            switch (type)
             {
                 case TokenType.Comment: return TokenTypeWrapper.Comment;
                 case TokenType.Delimiter: return TokenTypeWrapper.Delimiter;
@@ -162,9 +162,9 @@ namespace Dravidor.LanguageServices
             return new TextSpan { iEndIndex = wrapper.iEndIndex, iEndLine = wrapper.iEndLine, iStartIndex = wrapper.iStartIndex, iStartLine = wrapper.iStartLine };
         }
 
-        public static TextSpanWrapper Convert(TextSpan wrapper)
+        public static TextSpanWrapper Convert(TextSpan span)
         {
-            return new TextSpanWrapper { iEndIndex = wrapper.iEndIndex, iEndLine = wrapper.iEndLine, iStartIndex = wrapper.iStartIndex, iStartLine = wrapper.iStartLine };
+            return new TextSpanWrapper { iEndIndex = span.iEndIndex, iEndLine = span.iEndLine, iStartIndex = span.iStartIndex, iStartLine = span.iStartLine };
         }
 
         public static TextSpan[] Convert(TextSpanWrapper[] wrapper)
