@@ -624,8 +624,8 @@ namespace Dravidor.LanguageServices
 			{
 				if (_Shell is IVsUIShell5 && _ThemeColor != null)
 				{
-					// The background element is looked up as the background colour. If the primary theme name
-					// yields nothing, the backup name is tried.
+					// The background element takes the theme's background colour. If the primary theme
+					// name yields nothing, the backup name is tried.
 					var color = GetThemeColorRaw((IVsUIShell5)_Shell, guidColorizedSignatureHelp, _ThemeColor, cdElement == (int)__tagVSCOLORDATA.CD_BACKGROUND);
 					if (color == null && _BackupThemeColor != null)
 						color = GetThemeColorRaw((IVsUIShell5)_Shell, guidColorizedSignatureHelp, _BackupThemeColor, cdElement == (int)__tagVSCOLORDATA.CD_BACKGROUND);
